@@ -23,9 +23,9 @@ public class Plugin : BaseUnityPlugin
     internal static ManualLogSource Log;
 
     internal static ConfigEntry<int> CfgPoolWeight, CfgSpawnChance, CfgDifficulty, CfgHealth, CfgMissChance, CfgPlayerPreference,
-        CfgTugPlayers, CfgFallDmgMin, CfgFallDmgMax;
+        CfgTugPlayers, CfgFallDmgMin, CfgFallDmgMax, CfgPinchDmg, CfgChuteDmg, CfgRailMax;
     internal static ConfigEntry<float> CfgRailSpeed, CfgCarryHeight, CfgDescendSpeed, CfgTargetRange, CfgCooldown,
-        CfgLockTime, CfgTugTime, CfgTugSlowdown, CfgDisableTime, CfgFallDmgPerMeter, CfgMonsterRange;
+        CfgLockTime, CfgTugTime, CfgTugSlowdown, CfgDisableTime, CfgFallDmgPerMeter, CfgMonsterRange, CfgRailLife;
     internal static ConfigEntry<bool> CfgDebugSpawn;
     internal static ConfigEntry<KeyCode> CfgDebugSpawnKey;
 
@@ -105,6 +105,12 @@ public class Plugin : BaseUnityPlugin
         CfgMonsterRange = Config.Bind(NAME, "MonsterRange", 40f,
             new ConfigDescription("Carries its catch to another monster within this range (m), otherwise to its prize chute.",
                 new AcceptableValueRange<float>(0f, 200f)));
+        CfgRailMax = Config.Bind(NAME, "RailMax", 40,
+            new ConfigDescription("Rail pieces kept live along its track; the oldest shrinks away beyond this.",
+                new AcceptableValueRange<int>(1, 200)));
+        CfgRailLife = Config.Bind(NAME, "RailLife", 30f,
+            new ConfigDescription("Seconds an unused rail piece lasts before it shrinks away. 0 = pieces never age.",
+                new AcceptableValueRange<float>(0f, 600f)));
 
         CfgTugPlayers = Config.Bind("Counterplay", "TugPlayers", 2,
             new ConfigDescription("Players holding the victim with their beam needed to make it let go...",
@@ -121,6 +127,10 @@ public class Plugin : BaseUnityPlugin
         CfgFallDmgMin = Config.Bind("Damage", "FallDamageMin", 15,
             new ConfigDescription("...at least this (drops under 2 m do nothing)...", new AcceptableValueRange<int>(0, 200)));
         CfgFallDmgMax = Config.Bind("Damage", "FallDamageMax", 50, new ConfigDescription("...at most this.", new AcceptableValueRange<int>(0, 200)));
+        CfgPinchDmg = Config.Bind("Damage", "PinchDamage", 10,
+            new ConfigDescription("Damage when the claw catches a player. 0 = none.", new AcceptableValueRange<int>(0, 100)));
+        CfgChuteDmg = Config.Bind("Damage", "ChuteDamage", 20,
+            new ConfigDescription("Least damage of a drop into the prize chute.", new AcceptableValueRange<int>(0, 200)));
 
         Lang.Bind(Config);
         CfgDebugSpawn = Config.Bind("Debug", "EnableSpawnKey", false, "Host only: the key brings the Pince above a point 4 m in front of you (or spawns it).");
