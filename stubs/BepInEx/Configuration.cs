@@ -77,8 +77,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public IEnumerable<ConfigEntryBase> Entries => entries.Values;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 

@@ -21,7 +21,7 @@ namespace Photon.Pun
 {
     using Photon.Realtime;
 
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All, Others }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
@@ -29,7 +29,6 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public Player Sender;
-        public PhotonView photonView;
     }
 
     public static class PhotonNetwork
@@ -52,7 +51,6 @@ namespace Photon.Pun
     {
         static int nextId = 1;
         public int ViewID { get; private set; } = nextId++;
-        public bool IsMine => PhotonNetwork.IsMasterClient;
         internal override void Cloned() { base.Cloned(); ViewID = nextId++; }
 
         public static PhotonView Find(int viewId) => Engine.All<PhotonView>().FirstOrDefault(v => v.ViewID == viewId);
@@ -60,13 +58,13 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             PhotonNetwork.Outbox.Add(new PhotonNetwork.SentCall { ViewID = ViewID, Method = methodName, Target = target, Args = parameters });
-            if (target == RpcTarget.All || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient)
+            if (target == RpcTarget.All)
                 Invoke(methodName, PhotonNetwork.LocalPlayer, parameters);
         }
 
         internal void Invoke(string methodName, Player sender, object[] args)
         {
-            var info = new PhotonMessageInfo { Sender = sender, photonView = this };
+            var info = new PhotonMessageInfo { Sender = sender };
             foreach (var c in GetComponents<MonoBehaviour>())
             {
                 var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)

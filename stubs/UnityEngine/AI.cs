@@ -7,7 +7,6 @@ namespace UnityEngine.AI
     {
         public Vector3 position;
         public float distance;
-        public bool hit;
     }
 
     public static class NavMesh
@@ -18,7 +17,7 @@ namespace UnityEngine.AI
         {
             hit = default;
             if (!Physics.FloorBelow(sourcePosition, maxDistance, out var top)) return false;
-            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, top, sourcePosition.z), distance = sourcePosition.y - top, hit = true };
+            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, top, sourcePosition.z), distance = sourcePosition.y - top };
             return true;
         }
 
@@ -31,7 +30,7 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, acceleration = 8f;
+        public float speed = 3.5f;
         public bool isStopped;
         public Vector3 velocity { get; private set; }
         public Vector3 destination { get; private set; }

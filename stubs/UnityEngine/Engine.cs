@@ -110,7 +110,7 @@ namespace UnityEngine
             var made = new List<Component>();
             GameObject Copy(GameObject s, Transform p)
             {
-                var g = new GameObject(s.name) { layer = s.layer, tag = s.tag, hideFlags = s.hideFlags };
+                var g = new GameObject(s.name) { layer = s.layer, hideFlags = s.hideFlags };
                 g.selfActive = s.selfActive;
                 map[s] = g;
                 map[s.transform] = g.transform;
@@ -193,7 +193,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            Time.frameCount++;
             pressed.Clear();
             pressed.UnionWith(nextPressed);
             nextPressed.Clear();
@@ -237,8 +236,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
         internal static float fixedAccumulator;
     }
 

@@ -59,7 +59,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool selfActive = true;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
 
         public GameObject() : this("New Game Object") { }
@@ -71,7 +70,6 @@ namespace UnityEngine
             Engine.objects.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => !destroyed && selfActive && (transform.parentT is null || transform.parentT.gameObject.activeInHierarchy);
 
@@ -127,7 +125,6 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
-        public string tag => owner.tag;
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
@@ -153,7 +150,6 @@ namespace UnityEngine
                 else if (!value && enabledCalled) { enabledCalled = false; Engine.Send(this, "OnDisable"); }
             }
         }
-        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
         internal override void Cloned() { awoken = enabledCalled = started = false; }
     }
 
@@ -178,9 +174,6 @@ namespace UnityEngine
         Quaternion lr = Quaternion.identity;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root => parentT is null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -198,8 +191,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
-        public Vector3 lossyScale => parentT is null ? ls : Vector3.Scale(parentT.lossyScale, ls);
 
         public Vector3 position
         {
@@ -213,8 +204,6 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 

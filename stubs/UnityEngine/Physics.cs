@@ -28,10 +28,9 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -82,7 +81,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f, linearDamping, angularDamping = 0.05f;
-        public Vector3 linearVelocity, angularVelocity;
+        public Vector3 linearVelocity;
         public bool useGravity = true, isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
@@ -136,7 +135,6 @@ namespace UnityEngine
                 if (n >= results.Length) break;
                 var b = c.bounds;
                 float tmin = float.MinValue, tmax = float.MaxValue;
-                int axis = 0;
                 bool miss = false;
                 for (int i = 0; i < 3 && !miss; i++)
                 {
@@ -145,17 +143,14 @@ namespace UnityEngine
                     if (Math.Abs(d) < 1e-8f) { miss = o < lo || o > hi; continue; }
                     float t1 = (lo - o) / d, t2 = (hi - o) / d;
                     if (t1 > t2) (t1, t2) = (t2, t1);
-                    if (t1 > tmin) { tmin = t1; axis = i; }
+                    tmin = Math.Max(tmin, t1);
                     tmax = Math.Min(tmax, t2);
                 }
                 if (miss || tmax < 0f || tmin > tmax) continue;
                 // From inside a box only its back faces are in front of the ray.
                 float t = tmin >= 0f ? tmin : queriesHitBackfaces ? tmax : -1f;
                 if (t < 0f || t > maxDistance) continue;
-                var normal = Vector3.zero;
-                float s = -Math.Sign(axis == 0 ? dir.x : axis == 1 ? dir.y : dir.z);
-                if (axis == 0) normal.x = s; else if (axis == 1) normal.y = s; else normal.z = s;
-                results[n++] = new RaycastHit { point = origin + dir * t, distance = t, collider = c, normal = normal };
+                results[n++] = new RaycastHit { point = origin + dir * t, distance = t, collider = c };
             }
             return n;
         }

@@ -35,7 +35,6 @@ namespace UnityEngine
             if (triangles.Any(i => i < 0 || i >= vertices.Length)) throw new ArgumentException("Triangle index out of range");
             submeshes[submesh] = triangles;
         }
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = default; return; }
@@ -108,7 +107,6 @@ namespace UnityEngine
 
         public bool HasProperty(string n) => shader && shader.properties.Contains(n);
         public void SetFloat(string n, float v) => values[n] = v;
-        public float GetFloat(string n) => values.TryGetValue(n, out var v) ? (float)v : 0f;
         public void SetColor(string n, Color c) => values[n] = c;
         public Color GetColor(string n) => values.TryGetValue(n, out var v) ? (Color)v : default;
         public void SetTexture(string n, Texture t) => values[n] = t;
@@ -126,7 +124,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => colors[n] = c;
         public Color GetColor(string n) => colors.TryGetValue(n, out var c) ? c : default;
         public void Clear() => colors.Clear();
-        public bool isEmpty => colors.Count == 0;
     }
 
     public class Renderer : Component
