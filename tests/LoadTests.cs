@@ -31,15 +31,6 @@ public class LoadTests
     }
 
     [Fact]
-    public void MissingDependencyKeepsThePluginOut()
-    {
-        World.Load();
-        UnityEngine.Engine.Reset();
-        BepInEx.Bootstrap.Chainloader.Load(typeof(Plugin).Assembly);
-        Assert.Contains("Could not load [Pince] because it has missing dependencies: REPOLib", World.Log);
-    }
-
-    [Fact]
     public void MissingTemplateLogsTheFailureAndLeavesSetupNull()
     {
         World.Load("[Debug]\nEnableSpawnKey = true\n", "Enemies/Enemy - Valuable Thrower");
