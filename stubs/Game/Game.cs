@@ -52,9 +52,9 @@ public static class SemiFunc
     /// <summary>The game's own placement: a random route point that is not the truck's.</summary>
     public static bool EnemySpawn(Enemy enemy)
     {
-        var points = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints.Where(p => p && !p.Truck).ToList() : null;
-        if (points == null || points.Count == 0) return false;
-        enemy.EnemyTeleported(points[Random.Range(0, points.Count)].transform.position);
+        var point = LevelGenerator.Instance ? LevelGenerator.Instance.RandomRoutePoint() : null;
+        if (!point) return false;
+        enemy.EnemyTeleported(point.transform.position);
         return true;
     }
 }
@@ -129,11 +129,15 @@ public class LevelGenerator : MonoBehaviour
         var director = EnemyDirector.instance;
         director.AmountSetup();
         foreach (var setup in director.enemyList)
-        {
-            var points = Instance.LevelPathPoints.Where(p => !p.Truck).ToList();
-            director.Spawn(setup, points[Random.Range(0, points.Count)].transform.position, Quaternion.identity);
-        }
+            director.Spawn(setup, Instance.RandomRoutePoint().transform.position, Quaternion.identity);
         return Instance;
+    }
+
+    /// <summary>A random route point that is not the truck's, or null when there is none.</summary>
+    internal LevelPoint RandomRoutePoint()
+    {
+        var points = LevelPathPoints.Where(p => p && !p.Truck).ToList();
+        return points.Count > 0 ? points[Random.Range(0, points.Count)] : null;
     }
 
     /// <summary>A piece of level geometry (Default layer).</summary>
@@ -142,8 +146,9 @@ public class LevelGenerator : MonoBehaviour
         var go = new GameObject(name);
         go.transform.SetParent(parent.transform, false);
         go.transform.position = center;
-        go.AddComponent<BoxCollider>().size = size;
-        return go.GetComponent<BoxCollider>();
+        var box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        return box;
     }
 
     LevelPoint Point(Vector3 position, bool truck)
