@@ -100,7 +100,7 @@ namespace Pince
                 return c == "es" || c == "es-es" ? "es" : "es-419";
             if (c.StartsWith("pt"))
                 return c == "pt-br" ? "pt-BR" : "pt";
-            string i = c.Length >= 2 ? c.Substring(0, 2) : c;
+            string i = c.Split('-')[0];
             return Array.IndexOf(Codes, i) < 0 ? "en" : i;
         }
 

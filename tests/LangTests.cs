@@ -10,7 +10,7 @@ public class LangTests
     [InlineData("zh-TW", "zh-Hant")] [InlineData("zh_HK", "zh-Hant")] [InlineData("zh-CN", "zh-Hans")]
     [InlineData("es-MX", "es-419")] [InlineData("es-ES", "es")]
     [InlineData("pt-PT", "pt")] [InlineData("pt-BR", "pt-BR")]
-    [InlineData("fr-CA", "fr")] [InlineData("xx", "en")] [InlineData("", "en")] [InlineData(null, "en")]
+    [InlineData("fr-CA", "fr")] [InlineData("fil-PH", "en")] [InlineData("xx", "en")] [InlineData("", "en")] [InlineData(null, "en")]
     public void NormalizeKeepsRegionsWhereTheyMatterAndFallsBackToEnglish(string code, string expected) =>
         Assert.Equal(expected, Lang.Normalize(code));
 
