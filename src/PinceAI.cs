@@ -577,7 +577,7 @@ public class PinceAI : MonoBehaviour
                 // when 12 s pass, or when it drifts too far in flat distance.
                 if (!TargetValid() || (stateTimer -= dt) <= 0f ||
                     Flat(TargetCenter() - erb.transform.position).magnitude >
-                    Plugin.CfgTargetRange.Value * MinHeight)
+                    Plugin.CfgTargetRange.Value * 1.6f)
                 {
                     ClearTarget();
                     cooldownUntil = Time.time + 2f;
@@ -1845,7 +1845,7 @@ public class PinceAI : MonoBehaviour
                                0.5f + 0.5f * Mathf.Sin(Time.time * 8f)) :
             new Color(2.2f, 2.2f, 2.2f);
         // The blink phase flips every 1/8 s in alarm and every 1/3 s otherwise.
-        float light = (int)(Time.time * (alarm ? 8f : 3f)) % 2 == 0 ? MinHeight : RestCable;
+        float light = (int)(Time.time * (alarm ? 8f : 3f)) % 2 == 0 ? 1.6f : 0.35f;
         float steady = 2.2f + 0.8f * Mathf.Sin(Time.time * 6f);
         foreach (var (r, slot, kind) in glow)
         {
@@ -1864,8 +1864,8 @@ public class PinceAI : MonoBehaviour
         {
             // The spotlight goes dark whenever the glow brightness is zero.
             spot.enabled = brightness > 0f;
-            spot.color = alarm ? new Color(1f, 0.15f, 0.15f) : new Color(1f, RestCable, 0.85f);
-            spot.intensity = alarm ? 2.2f : MinHeight;
+            spot.color = alarm ? new Color(1f, 0.15f, 0.15f) : new Color(1f, 0.35f, 0.85f);
+            spot.intensity = alarm ? 2.2f : 1.6f;
         }
     }
 

@@ -124,8 +124,7 @@ namespace Pince
             glow.type = LightType.Point;
             glow.color = new Color(1f, 0.35f, 0.85f);
             glow.range = 7f;
-            // The intensity reuses HeadScale, so it is 1.6.
-            glow.intensity = HeadScale;
+            glow.intensity = 1.6f;
             glow.shadows = LightShadows.None;
 
             var music = new GameObject("Pince Music");
@@ -313,8 +312,7 @@ namespace Pince
             mats[M_METAL] = Make("Pince Metal", 0.6f, 0.85f, 0f);
             // Neon, bulb and coil are emissive so they read clearly in the shade.
             mats[M_NEON] = Make("Pince Neon", 0.5f, 0f, 2.2f);
-            // The bulb's emission also reuses HeadScale, giving 1.6.
-            mats[M_BULB] = Make("Pince Bulb", 0.5f, 0f, HeadScale);
+            mats[M_BULB] = Make("Pince Bulb", 0.5f, 0f, 1.6f);
             mats[M_COIL] = Make("Pince Coil", 0.5f, 0.3f, 2.5f);
             mats[M_DARK] = Make("Pince Dark", 0.3f, 0f, 0f);
             mats[M_GOLD] = Make("Pince Gold", 0.75f, 0.9f, 0f);
