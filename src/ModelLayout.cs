@@ -31,11 +31,11 @@ namespace Pince
         public static readonly Vector3[] Pivots =
         {
             new Vector3(0f, 0f, 0f),        // carriage
-            new Vector3(0f, -0.14f, 0f),    // cable
-            new Vector3(0f, -0.49f, 0f),    // head
-            new Vector3(0f, -0.61f, 0.074f),
-            new Vector3(0.06409f, -0.61f, -0.037f),
-            new Vector3(-0.06409f, -0.61f, -0.037f),
+            new Vector3(0f, CableTopY, 0f),    // cable
+            new Vector3(0f, HeadRestY, 0f),    // head
+            new Vector3(0f, ProngY, 0.074f),
+            new Vector3(0.06409f, ProngY, -0.037f),
+            new Vector3(-0.06409f, ProngY, -0.037f),
             new Vector3(0f, 0f, 0f),        // rail
             new Vector3(0f, 0f, 0f),        // chute
         };

@@ -63,7 +63,7 @@ public class PinceAI : MonoBehaviour
     Transform particles;
     MaterialPropertyBlock mpb;
     /// <summary>
-    /// Renderer material slots whose shared material sits at index 2, 3 or 4 of
+    /// Renderer material slots whose shared material is the neon, bulb or coil of
     /// PrefabBuilder.Materials. The kind field keeps that index, and Animate uses it to pick the
     /// slot's emission colour.
     /// </summary>
@@ -231,7 +231,7 @@ public class PinceAI : MonoBehaviour
     /// </summary>
     float bodySpeed;
     /// <summary>
-    /// Hit flash: set to 1 on hurt, fades at 3 per second, and is mixed into the kind-4 glow slots.
+    /// Hit flash: set to 1 on hurt, fades at 3 per second, and is mixed into the coil glow slots.
     /// </summary>
     float flash;
     /// <summary>
@@ -345,7 +345,7 @@ public class PinceAI : MonoBehaviour
                 for (int s = 0; s < m.Length; s++)
                 {
                     int i = Array.IndexOf(PrefabBuilder.Materials, m[s]);
-                    if (i == 2 || i == 3 || i == 4)
+                    if (i == PrefabBuilder.M_NEON || i == PrefabBuilder.M_BULB || i == PrefabBuilder.M_COIL)
                         glow.Add((r, s, i));
                 }
             }
@@ -771,7 +771,7 @@ public class PinceAI : MonoBehaviour
     }
 
     // Top of the body above its root.
-    const float BodyTop = 0.535f;
+    const float BodyTop = ModelLayout.CeilingY;
 
     // Gap kept between the body top and the ceiling.
     const float CeilingClear = 0.04f;
@@ -1702,7 +1702,7 @@ public class PinceAI : MonoBehaviour
     Vector3 CableTop()
     {
         // 0.14 m below the body's position.
-        return erb.transform.position + Vector3.up * -0.14f;
+        return erb.transform.position + Vector3.up * ModelLayout.CableTopY;
     }
 
     Vector3 HeadTarget()
@@ -1849,10 +1849,10 @@ public class PinceAI : MonoBehaviour
         float steady = 2.2f + 0.8f * Mathf.Sin(Time.time * 6f);
         foreach (var (r, slot, kind) in glow)
         {
-            var c = kind == 2 ? red * brightness :
-                    kind == 3 ? Color.white * light * brightness :
+            var c = kind == PrefabBuilder.M_NEON ? red * brightness :
+                    kind == PrefabBuilder.M_BULB ? Color.white * light * brightness :
                     new Color(1f, 0.55f, 0.2f) * (down ? 0.25f : steady);
-            if (kind == 4 && flash > 0f)
+            if (kind == PrefabBuilder.M_COIL && flash > 0f)
                 c = Color.Lerp(c, new Color(4f, 4f, 4f), flash);
             // Reads the slot's block before setting the colour, so other properties already on
             // that slot are kept.
@@ -1897,7 +1897,7 @@ public class PinceAI : MonoBehaviour
         if (PrefabBuilder.RailMesh == null || state == State.Spawn)
             return;
         // Rails are laid 0.445 m above the body position.
-        var cur = erb.transform.position + Vector3.up * 0.445f;
+        var cur = erb.transform.position + Vector3.up * ModelLayout.RailY;
         if (!railStarted)
         {
             railLast = SnapToTrack(cur);
