@@ -115,8 +115,8 @@ namespace Pince
         static float codeAt = -99f;
         static float nextTick;
 
-        internal static readonly System.Collections.Generic.Dictionary<string, string> NameTable =
-            new System.Collections.Generic.Dictionary<string, string>
+        internal static readonly Dictionary<string, string> NameTable =
+            new Dictionary<string, string>
         {
             { "en", "Claw" }, { "fr", "Pince" }, { "de", "Greifarm" }, { "es", "Garra" },
             { "es-419", "Garra" }, { "it", "Artiglio" }, { "pt", "Garra" }, { "pt-BR", "Garra" },

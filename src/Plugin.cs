@@ -394,7 +394,7 @@ public class Plugin : BaseUnityPlugin
 }
 
 /// <summary>Pool weight 0: the Pince is removed from the regular monster picks before they are drawn</summary>
-[HarmonyLib.HarmonyPatch(typeof(EnemyDirector), "AmountSetup")]
+[HarmonyPatch(typeof(EnemyDirector), "AmountSetup")]
 internal static class DirectorExcludePatch
 {
     /// <summary>
@@ -418,7 +418,7 @@ internal static class DirectorExcludePatch
         }
     }
 
-    private static int Strip(System.Collections.Generic.List<EnemySetup> list)
+    private static int Strip(List<EnemySetup> list)
     {
         if (list == null)
         {

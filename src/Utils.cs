@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
@@ -41,12 +42,12 @@ internal static class Sounds
     internal static Sound Make(string name, AudioManager.AudioType type, float volume, float spatial, float pitchRandom,
         params string[] wavs)
     {
-        var clips = new System.Collections.Generic.List<AudioClip>();
+        var clips = new List<AudioClip>();
         foreach (var w in wavs)
         {
             try
             {
-                clips.Add(Wav.Load($"Pince." + w, name + " " + w));
+                clips.Add(Wav.Load("Pince." + w, name + " " + w));
             }
             catch (System.Exception e)
             {
@@ -67,7 +68,7 @@ internal static class Sounds
             FalloffMultiplier = 1f,
             OffscreenVolume = 1f,
             OffscreenFalloff = 1f,
-            LowPassIgnoreColliders = new System.Collections.Generic.List<Collider>(),
+            LowPassIgnoreColliders = new List<Collider>(),
         };
     }
 }
