@@ -164,17 +164,17 @@ namespace Pince
             // just leaves that borrowed sound unset.
             try
             {
-                var rtg = AudioManager.AudioType.Gameplay;
-                Sounds.Music = Sounds.Make("Music", rtg, 0.45f, 1.0f, 0f, new string[] { "music.wav" });
-                Sounds.Beep = Sounds.Make("Beep", rtg, 0.7f, 1.0f, 0f, new string[] { "beep.wav" });
-                Sounds.Drop = Sounds.Make("Drop", rtg, 0.8f, 1.0f, 0.04f, new string[] { "drop.wav" });
-                Sounds.Lift = Sounds.Make("Lift", rtg, 0.8f, 1.0f, 0.04f, new string[] { "lift.wav" });
-                Sounds.Grab = Sounds.Make("Grab", rtg, 0.9f, 1.0f, 0.06f, new string[] { "grab.wav" });
-                Sounds.Miss = Sounds.Make("Miss", rtg, 0.75f, 1.0f, 0f, new string[] { "miss.wav" });
-                Sounds.Win = Sounds.Make("Win", rtg, 0.75f, 1.0f, 0f, new string[] { "win.wav" });
-                Sounds.PowerDown = Sounds.Make("PowerDown", rtg, 0.85f, 1.0f, 0f, new string[] { "powerdown.wav" });
-                Sounds.PowerUp = Sounds.Make("PowerUp", rtg, 0.75f, 1.0f, 0f, new string[] { "powerup.wav" });
-                Sounds.Zap = Sounds.Make("Zap", rtg, 0.85f, 1.0f, 0.08f, new string[] { "zap.wav" });
+                var gameplay = AudioManager.AudioType.Gameplay;
+                Sounds.Music = Sounds.Make("Music", gameplay, 0.45f, 1.0f, 0f, "music.wav");
+                Sounds.Beep = Sounds.Make("Beep", gameplay, 0.7f, 1.0f, 0f, "beep.wav");
+                Sounds.Drop = Sounds.Make("Drop", gameplay, 0.8f, 1.0f, 0.04f, "drop.wav");
+                Sounds.Lift = Sounds.Make("Lift", gameplay, 0.8f, 1.0f, 0.04f, "lift.wav");
+                Sounds.Grab = Sounds.Make("Grab", gameplay, 0.9f, 1.0f, 0.06f, "grab.wav");
+                Sounds.Miss = Sounds.Make("Miss", gameplay, 0.75f, 1.0f, 0f, "miss.wav");
+                Sounds.Win = Sounds.Make("Win", gameplay, 0.75f, 1.0f, 0f, "win.wav");
+                Sounds.PowerDown = Sounds.Make("PowerDown", gameplay, 0.85f, 1.0f, 0f, "powerdown.wav");
+                Sounds.PowerUp = Sounds.Make("PowerUp", gameplay, 0.75f, 1.0f, 0f, "powerup.wav");
+                Sounds.Zap = Sounds.Make("Zap", gameplay, 0.85f, 1.0f, 0.08f, "zap.wav");
 
                 var bang = AnimOf<EnemyBangAnim>("Enemies/Enemy - Bang");
                 if (bang) Sounds.Death = bang.soundDeathSFX;
