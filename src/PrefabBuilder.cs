@@ -212,8 +212,7 @@ namespace Pince
                 var parent = string.IsNullOrEmpty(parentName) ? model : made[parentName];
                 var origin = string.IsNullOrEmpty(parentName) ? Vector3.zero
                     : ModelLayout.Pivots[Array.IndexOf(ModelLayout.Parts, parentName)];
-                var t = MakePart(name, parts[name], Materials, parent, ModelLayout.Pivots[i] - origin);
-                made[name] = t;
+                made[name] = MakePart(name, parts[name], Materials, parent, ModelLayout.Pivots[i] - origin);
             }
 
             // This assumes the mesh data and layout contain a part named "head".
